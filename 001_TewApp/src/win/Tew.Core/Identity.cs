@@ -4,6 +4,25 @@ using System.Text;
 
 namespace Tew;
 
+/// <summary>What <see cref="Identity"/> keeps of itself in the state folder.</summary>
+public sealed class IdentityFile
+{
+    public string ComputerId { get; set; } = "";
+    public string ComputerName { get; set; } = "";
+    public int Port { get; set; }
+    public string? CertPasswordProtected { get; set; }
+    public string? CertPassword { get; set; } // legacy: plain, migrated on first read
+}
+
+/// <summary>The one paired phone; only the secret's hash is kept.</summary>
+public sealed class PairedDevice
+{
+    public string DeviceId { get; set; } = "";
+    public string DeviceName { get; set; } = "";
+    public string SecretSha256 { get; set; } = "";
+    public DateTime PairedUtc { get; set; }
+}
+
 /// <summary>
 /// Long-lived identity: a computer id, a persisted self-signed certificate,
 /// and an optional pairing with one Host.

@@ -14,6 +14,9 @@ public sealed class InRecord
     public DateTime? DeliveredUtc { get; set; }
 }
 
+/// <summary>What the receive side answers: an HTTP status and its JSON body.</summary>
+public sealed record Reply(int Status, object Body);
+
 /// <summary>
 /// The receive side of the wire: create destination, resume, append at the
 /// exact offset, verify, publish atomically, recover after a crash.

@@ -17,7 +17,7 @@ internal static class Program
         if (args.Length >= 1 && args[0] == "--fwcheck")
         {
             var target = args.Length >= 2 ? args[1] : Environment.ProcessPath ?? "";
-            Console.WriteLine($"{Firewall.Check(target).ToString().ToUpperInvariant()} {target}");
+            Console.WriteLine($"{Tew.Firewall.Check(target).ToString().ToUpperInvariant()} {target}");
             return 0;
         }
 

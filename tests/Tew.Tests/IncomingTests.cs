@@ -109,6 +109,7 @@ public sealed class IncomingTests : IDisposable
         var con = await Send("CON", [3]);
         Assert.NotEqual("CON", con, StringComparer.OrdinalIgnoreCase);
         Assert.Equal("file", await Send("..", [4]));
+        Assert.EndsWith(".jpg", await Send(new string('é', 300) + ".jpg", [5]));
         Assert.Equal([1], File.ReadAllBytes(Path.Combine(_p.ReceiveDir, "x.txt")));
         Assert.Equal([3], File.ReadAllBytes(Path.Combine(_p.ReceiveDir, con)));
     }

@@ -117,8 +117,19 @@ public sealed class IncomingTests : IDisposable
     [Fact]
     public void Recover_finishes_what_a_crash_left_and_deletes_orphans()
     {
-        byte[] a = [1, 2, 3], b = [4, 5];
+        byte[] a = [1, 2, 3], b = [4, 5], c = [6];
         string idA = Guid.NewGuid().ToString(), idB = Guid.NewGuid().ToString(), orphan = Guid.NewGuid().ToString();
+        // c was moved into place just before the crash: only its record still says publishing.
+        string idC = Guid.NewGuid().ToString();
+        Atomic.WriteJson(Path.Combine(_p.InDir, idC + ".json"), new InRecord
+        {
+            Id = idC, Name = "c.bin", Size = 1, Sha256 = Sha(c), State = "publishing", PublishedName = "c.bin",
+            CreatedUtc = DateTime.UtcNow
+        });
+        Directory.CreateDirectory(_p.ReceiveDir);
+        File.WriteAllBytes(Path.Combine(_p.ReceiveDir, "c.bin"), c);
+        var delivered = new List<string?>();
+        _in.Delivered += r => delivered.Add(r.PublishedName);
         Atomic.WriteJson(Path.Combine(_p.InDir, idA + ".json"),
             new InRecord { Id = idA, Name = "a.bin", Size = 3, Sha256 = Sha(a), CreatedUtc = DateTime.UtcNow });
         Atomic.WriteJson(Path.Combine(_p.InDir, idB + ".json"), new InRecord
@@ -135,5 +146,6 @@ public sealed class IncomingTests : IDisposable
         Assert.Equal(a, File.ReadAllBytes(Path.Combine(_p.ReceiveDir, "a.bin")));
         Assert.Equal(b, File.ReadAllBytes(Path.Combine(_p.ReceiveDir, "b.bin")));
         Assert.Empty(Directory.GetFiles(_p.StagingDir));
+        Assert.Equal(["a.bin", "b.bin", "c.bin"], delivered.Order());
     }
 }

@@ -7,11 +7,11 @@ public sealed class MdnsResponderTests
 {
     private readonly MdnsResponder _mdns = new("Office PC", 4000, "id-1", () => [IPAddress.Loopback]);
 
-    private static byte[] Query(string name, ushort type, ushort cls = 1, ushort flags = 0)
+    private static byte[] Query(string name, ushort type, ushort cls = 1, ushort flags = 0, ushort id = 0)
     {
         var ms = new MemoryStream();
         void U16(int v) { ms.WriteByte((byte)(v >> 8)); ms.WriteByte((byte)v); }
-        U16(0); U16(flags); U16(1); U16(0); U16(0); U16(0);
+        U16(id); U16(flags); U16(1); U16(0); U16(0); U16(0);
         foreach (var label in name.Split('.'))
         {
             ms.WriteByte((byte)label.Length);
@@ -45,6 +45,19 @@ public sealed class MdnsResponderTests
 
         Assert.Equal([33], Types(_mdns.Answer(Query(_mdns.InstanceFqdn, 33, cls: 0x8001), out unicast)!));
         Assert.True(unicast);
+    }
+
+    [Fact]
+    public void A_plain_resolver_gets_its_id_and_question_back_and_records_of_class_in()
+    {
+        var query = Query(_mdns.InstanceFqdn, 33, id: 0xBEEF);
+        var reply = _mdns.Answer(query, out _, legacy: true)!;
+        Assert.Equal([0xBE, 0xEF], reply[..2]);
+        Assert.Equal(query[4..6], reply[4..6]);
+        Assert.Equal(query[12..], reply[12..query.Length]);
+        var pos = query.Length;
+        MdnsResponder.ReadName(reply, ref pos);
+        Assert.Equal([0, 33, 0, 1], reply[pos..(pos + 4)]);
     }
 
     [Fact]

@@ -134,7 +134,7 @@ public sealed class MdnsResponder : IDisposable
             {
                 var r = await _sock!.ReceiveFromAsync(buf, SocketFlags.None, any, ct);
                 var src = (IPEndPoint)r.RemoteEndPoint;
-                byte[]? resp = Answer(buf[..r.ReceivedBytes].ToArray(), out bool wantUnicast);
+                byte[]? resp = Answer(buf[..r.ReceivedBytes].ToArray(), out bool wantUnicast, src.Port != MdnsPort);
                 if (resp == null)
                     continue;
                 if (wantUnicast || src.Port != MdnsPort)
@@ -192,8 +192,9 @@ public sealed class MdnsResponder : IDisposable
     /// <summary>Builds the single response datagram for a query, or null if nothing matches.
     /// Per RFC 6762 §6 the answer carries ONLY the records the question asked for: echoing the
     /// whole zone makes a 40-byte query an amplification reflector. PTR queries additionally
-    /// get the SRV/TXT/A needed to use the answer in one round trip.</summary>
-    public byte[]? Answer(byte[] query, out bool unicast)
+    /// get the SRV/TXT/A needed to use the answer in one round trip. A <paramref name="legacy"/>
+    /// query (a plain resolver, not from port 5353) gets its id and question back (RFC 6762 §6.7).</summary>
+    public byte[]? Answer(byte[] query, out bool unicast, bool legacy = false)
     {
         unicast = false;
         if (query.Length < 12) return null;
@@ -220,20 +221,22 @@ public sealed class MdnsResponder : IDisposable
         if (recs.Any(r => r.Type == TypePtr))               // answering a browse query
             foreach (var rec in all)
                 if (rec.Type != TypePtr && !recs.Contains(rec)) recs.Add(rec);
-        return BuildResponse(recs);
+        return BuildResponse(recs, legacy ? query[..pos] : null);
     }
 
-    static byte[] BuildResponse(List<Rec> recs)
+    static byte[] BuildResponse(List<Rec> recs, byte[]? query = null)
     {
         var ms = new MemoryStream();
         void U16(int v) { ms.WriteByte((byte)(v >> 8)); ms.WriteByte((byte)v); }
-        U16(0); U16(0x8400); U16(0);            // id, QR + AA
+        U16(query is null ? 0 : query[0] << 8 | query[1]); U16(0x8400);   // id, QR + AA
+        U16(query is null ? 0 : query[4] << 8 | query[5]);                // questions, echoed for legacy
         U16(recs.Count); U16(0); U16(0);         // an
+        if (query is not null) ms.Write(query, 12, query.Length - 12);
         foreach (var r in recs)
         {
             ms.Write(EncodeName(r.Name));
             U16(r.Type);
-            U16(r.Flush ? 0x8001 : 0x0001);      // cache-flush + IN
+            U16(r.Flush && query is null ? 0x8001 : 0x0001); // cache-flush (never to legacy) + IN
             U16((int)(r.Ttl >> 16)); U16((int)r.Ttl & 0xFFFF);
             U16(r.Data.Length);
             ms.Write(r.Data);

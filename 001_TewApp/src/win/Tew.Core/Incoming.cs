@@ -349,10 +349,12 @@ public sealed class Incoming
                         var pub = r.PublishedName is null ? null : Path.Combine(_p.ReceiveDir, r.PublishedName);
                         if (pub is not null && File.Exists(pub) && Hex.Sha256File(pub) == r.Sha256)
                         {
+                            File.SetAttributes(pub, FileAttributes.Normal); // the crash may have left it hidden
                             r.State = "delivered";
                             r.DeliveredUtc = DateTime.UtcNow;
                             Save(r);
                             if (File.Exists(part)) File.Delete(part);
+                            Delivered?.Invoke(r);
                         }
                         else if (File.Exists(part) && Hex.Sha256File(part) == r.Sha256)
                         {

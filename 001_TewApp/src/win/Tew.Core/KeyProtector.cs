@@ -41,8 +41,9 @@ internal static class KeyProtector
 
         if (UseKeychain)
         {
-            var (code, _) = Security("add-generic-password", "-U",
-                "-a", KeychainAccount(p), "-s", KeychainService, "-w", secret);
+            // Interactive mode reads the command from stdin: the secret stays out of the process list.
+            static string Q(string s) => "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+            var (code, _) = Security($"add-generic-password -U -a {Q(KeychainAccount(p))} -s {Q(KeychainService)} -w {Q(secret)}\n", "-i");
             if (code != 0)
                 throw new CryptographicException($"the Keychain would not store the key password (security exit {code})");
             return KeychainPrefix + KeychainAccount(p);
@@ -70,7 +71,7 @@ internal static class KeyProtector
         {
             if (!OperatingSystem.IsMacOS())
                 throw new CryptographicException("this key password is in a Keychain, and this is not a Mac");
-            var (code, out_) = Security("find-generic-password", "-a", blob[KeychainPrefix.Length..],
+            var (code, out_) = Security(null, "find-generic-password", "-a", blob[KeychainPrefix.Length..],
                 "-s", KeychainService, "-w");
             if (code != 0)
                 throw new CryptographicException($"the Keychain has no key password for this identity (security exit {code})");
@@ -86,14 +87,21 @@ internal static class KeyProtector
         throw new CryptographicException("this key password was protected by Windows and cannot be opened here");
     }
 
-    private static (int Code, string Output) Security(params string[] args)
+    /// <summary>Runs /usr/bin/security; <paramref name="input"/>, when given, is written to its stdin.</summary>
+    private static (int Code, string Output) Security(string? input, params string[] args)
     {
         var psi = new ProcessStartInfo("/usr/bin/security")
         {
-            RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false
+            RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
+            RedirectStandardInput = input is not null
         };
         foreach (var a in args) psi.ArgumentList.Add(a);
         using var p = Process.Start(psi) ?? throw new CryptographicException("could not start /usr/bin/security");
+        if (input is not null)
+        {
+            p.StandardInput.Write(input);
+            p.StandardInput.Close();
+        }
         var output = p.StandardOutput.ReadToEnd();
         p.StandardError.ReadToEnd();
         if (!p.WaitForExit(10_000))

@@ -43,7 +43,8 @@ internal static class KeyProtector
         {
             // Interactive mode reads the command from stdin: the secret stays out of the process list.
             static string Q(string s) => "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
-            var (code, _) = Security($"add-generic-password -U -a {Q(KeychainAccount(p))} -s {Q(KeychainService)} -w {Q(secret)}\n", "-i");
+            var (code, _) = Security(
+                $"add-generic-password -U -a {Q(KeychainAccount(p))} -s {Q(KeychainService)} -w {Q(secret)}\n", "-i");
             if (code != 0)
                 throw new CryptographicException($"the Keychain would not store the key password (security exit {code})");
             return KeychainPrefix + KeychainAccount(p);

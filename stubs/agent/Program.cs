@@ -1,4 +1,4 @@
-// Stand-in for the Windows tray (002_TewAgent) where there is no Windows desktop: starts the same
+// Stand-in for the Windows tray (src/Tew.Agent) where there is no Windows desktop: starts the same
 // TewAgent and prints what the pairing screen shows. Usage: dotnet run --project stubs/agent -- SYNC_DIR STATE_DIR
 using System.Runtime.InteropServices;
 using Tew;

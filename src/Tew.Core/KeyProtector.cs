@@ -42,9 +42,9 @@ internal static class KeyProtector
         if (UseKeychain)
         {
             // Interactive mode reads the command from stdin: the secret stays out of the process list.
-            static string Q(string s) => "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
-            var (code, _) = Security(
-                $"add-generic-password -U -a {Q(KeychainAccount(p))} -s {Q(KeychainService)} -w {Q(secret)}\n", "-i");
+            static string Quote(string s) => "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+            var (code, _) = Security($"add-generic-password -U -a {Quote(KeychainAccount(p))} " +
+                $"-s {Quote(KeychainService)} -w {Quote(secret)}\n", "-i");
             if (code != 0)
                 throw new CryptographicException($"the Keychain would not store the key password (security exit {code})");
             return KeychainPrefix + KeychainAccount(p);
@@ -72,11 +72,11 @@ internal static class KeyProtector
         {
             if (!OperatingSystem.IsMacOS())
                 throw new CryptographicException("this key password is in a Keychain, and this is not a Mac");
-            var (code, out_) = Security(null, "find-generic-password", "-a", blob[KeychainPrefix.Length..],
+            var (code, output) = Security(null, "find-generic-password", "-a", blob[KeychainPrefix.Length..],
                 "-s", KeychainService, "-w");
             if (code != 0)
                 throw new CryptographicException($"the Keychain has no key password for this identity (security exit {code})");
-            return out_.TrimEnd('\n', '\r');
+            return output.TrimEnd('\n', '\r');
         }
 
         if (blob == FileMarker)

@@ -25,7 +25,7 @@ public sealed class PairedDevice
 
 /// <summary>
 /// Long-lived identity: a computer id, a persisted self-signed certificate,
-/// and an optional pairing with one Host.
+/// and an optional pairing with one phone.
 /// </summary>
 public sealed class Identity
 {
@@ -73,7 +73,7 @@ public sealed class Identity
                 // Legacy identity written before the password was protected.
                 // Still works once, then migrates itself.
                 password = idf.CertPassword;
-                idf.CertPasswordProtected = KeyProtector.Protect(password!, p);
+                idf.CertPasswordProtected = KeyProtector.Protect(password, p);
                 idf.CertPassword = null;
                 Atomic.WriteJson(p.IdentityFile, idf);
             }
@@ -112,7 +112,7 @@ public sealed class Identity
         req.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(
             new OidCollection { new("1.3.6.1.5.5.7.3.1") }, false));
         using var cert = req.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(20));
-        return cert.Export(X509ContentType.Pfx, password)!;
+        return cert.Export(X509ContentType.Pfx, password);
     }
 
     public void SetPort(int port)

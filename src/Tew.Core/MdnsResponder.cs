@@ -134,7 +134,7 @@ public sealed class MdnsResponder : IDisposable
             {
                 var r = await _sock!.ReceiveFromAsync(buf, SocketFlags.None, any, ct);
                 var src = (IPEndPoint)r.RemoteEndPoint;
-                byte[]? resp = Answer(buf[..r.ReceivedBytes].ToArray(), out bool wantUnicast, src.Port != MdnsPort);
+                byte[]? resp = Answer(buf[..r.ReceivedBytes], out bool wantUnicast, src.Port != MdnsPort);
                 if (resp == null)
                     continue;
                 if (wantUnicast || src.Port != MdnsPort)
